@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Management;
 using System.ServiceProcess;
@@ -56,9 +57,9 @@ namespace AlmeVex
 
                     path = path.Substring(0, exeIndex + 4);
 
-                    // Plain prefix test: "C:\App" would also match a service under "C:\App2".
+                    // The folder is matched up to a separator, so "C:\App" does not match "C:\App2".
                     var belongsToTargets = installDirectories.Any(dir =>
-                        path.StartsWith(dir, StringComparison.OrdinalIgnoreCase));
+                        path.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
                     if (!belongsToTargets)
                         continue;
@@ -72,13 +73,22 @@ namespace AlmeVex
                         {
                             Logger.Info($"Arrêt du service {name}");
 
-                            controller.Stop();
+                            try
+                            {
+                                controller.Stop();
 
-                            // Throws a timeout exception if the service is not stopped within 30
-                            // seconds, aborting the whole update.
-                            controller.WaitForStatus(
-                                ServiceControllerStatus.Stopped,
-                                TimeSpan.FromSeconds(30));
+                                // Throws a timeout exception if the service is not stopped within
+                                // 30 seconds, aborting the whole update.
+                                controller.WaitForStatus(
+                                    ServiceControllerStatus.Stopped,
+                                    TimeSpan.FromSeconds(30));
+                            }
+                            catch
+                            {
+                                // The services already stopped are started again before aborting.
+                                RestartServices(runningServices);
+                                throw;
+                            }
                         }
 
                         runningServices.Add(new ServiceInfo

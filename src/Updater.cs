@@ -34,15 +34,20 @@ namespace AlmeVex
             // 1. Arreter les services qui tournent deja
             var runningServices = ServiceHelper.StopServices(installDirectories);
 
-            // 2. Tuer les processus lances manuellement
-            ServiceHelper.KillProcesses();
+            try
+            {
+                // 2. Tuer les processus lances manuellement
+                ServiceHelper.KillProcesses();
 
-            // 3. Remplacer BRIDATOPdfTools.dll si elle existe deja
-            //    (pas de creation ni de suppression de fichier)
-            UpdateDlls(installDirectories);
-
-            // 4. Redemarrer uniquement les services deja actifs
-            ServiceHelper.RestartServices(runningServices);
+                // 3. Remplacer BRIDATOPdfTools.dll si elle existe deja
+                //    (pas de creation ni de suppression de fichier)
+                UpdateDlls(installDirectories);
+            }
+            finally
+            {
+                // 4. Redemarrer uniquement les services deja actifs, meme si une etape a echoue
+                ServiceHelper.RestartServices(runningServices);
+            }
 
             Logger.Info("Fin de la mise à jour.");
         }

@@ -111,6 +111,22 @@ namespace AlmeVex.Tests
         }
 
         [Fact]
+        public void RestartsStoppedServicesWhenTheCopyFails()
+        {
+            var folder = Folder("app");
+            File.WriteAllText(Path.Combine(folder, "BRIDATOPdfTools.dll"), "old");
+            // A folder where the backup would go makes the copy fail.
+            Directory.CreateDirectory(Path.Combine(folder, "BRIDATOPdfTools.dll.bak", "BRIDATOPdfTools.dll"));
+            SetValue(@"SOFTWARE\Wow6432Node\SuiteExpert\BRIDATOGestionServiceGed", "REPINST", folder);
+            AddService("running", $"{folder}/service.exe", "Running");
+
+            var (exitCode, _) = Run();
+
+            Assert.Equal(1, exitCode);
+            Assert.Equal("Running", ServiceStatus("running"));
+        }
+
+        [Fact]
         public void KillsTheNamedProcessesOnly()
         {
             SetValue(@"SOFTWARE\Wow6432Node\SuiteExpert\BRIDATOGestionServiceGed", "REPINST", Folder("app"));
