@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.ServiceProcess;
-using Microsoft.Win32;
 
 namespace AlmeVex
 {
